@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using EldaLia;
 using Windows.UI.Notifications;
 using Windows.UI.Notifications.Management;
 
