@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Net;
+using EldaLia;
 
 using Newtonsoft.Json;
 
@@ -34,6 +35,7 @@ namespace ObteRo
         private void Application_Startup(Object sender, StartupEventArgs e)
         {
             _log = LogManager.GetCurrentClassLogger();
+            this.Dispatcher.UnhandledException += OnDispatcherUnhandledException;
 
             WriteToObtaNix(new ObtaNixStatusMessage("version", OBTANIX_VERSION));
             _obtanixReadTask = new Task(() => { ReadFromObtaNix(); });
