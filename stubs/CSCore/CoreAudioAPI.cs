@@ -87,7 +87,7 @@ namespace CSCore.CoreAudioAPI
 
         public AudioSessionEnumerator GetSessionEnumerator()
         {
-            _manager.RefreshSessions();
+            // NAudio's manager lists the sessions when it is made, and FromMMDevice makes it.
             var sessions = _manager.Sessions;
             var controls = new List<AudioSessionControl>();
             for (int i = 0; i < sessions.Count; i++)

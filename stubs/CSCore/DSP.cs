@@ -27,10 +27,12 @@ namespace CSCore.DSP
         {
             _channels = channels;
             _samples = new float[(int)fftSize];
-            FftSize = fftSize;
         }
 
-        public FftSize FftSize { get; private set; }
+        public FftSize FftSize
+        {
+            get { return (FftSize)_samples.Length; }
+        }
 
         public virtual void Add(float left, float right)
         {
