@@ -14,6 +14,7 @@ using CSCore.Streams;
 using CSCore.SoundIn;
 using CSCore.DSP;
 using System.Globalization;
+using System.Text;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using RenviDor;
@@ -33,6 +34,8 @@ namespace EldaLia
 
         // obtaNix bidirectional messaging
         private Task _obtanixReadTask;
+        // The timer thread and the reader thread both write to standard output.
+        private readonly object obtanixWriteLock = new object();
 
         //data
         private System.Timers.Timer dispatchingTimer;
@@ -334,11 +337,11 @@ namespace EldaLia
                     if (monitoredProcessID != -1)
                     {
                         // Monitor a specific process
-                        var mgr = AudioSessionManager2.FromMMDevice(device);
-                        var sessions = mgr.GetSessionEnumerator();
+                        using var mgr = AudioSessionManager2.FromMMDevice(device);
+                        using var sessions = mgr.GetSessionEnumerator();
                         foreach (var session in sessions)
                         {
-                            var session2 = session.QueryInterface<AudioSessionControl2>();
+                            using var session2 = session.QueryInterface<AudioSessionControl2>();
                             if (session2.ProcessID == monitoredProcessID)
                             {
                                 var meter = session.QueryInterface<AudioMeterInformation>();
@@ -446,9 +449,10 @@ namespace EldaLia
                 peak1 = peakValues[0] + 0.707f * peakValues[2] + 0.707f * peakValues[4];
                 peak2 = peakValues[1] + 0.707f * peakValues[2] + 0.707f * peakValues[5];
             } else {
-                // Any other channel count uses the first two channels as left and right.
+                // Any other channel count uses the first two channels as left and right, and a
+                // single channel as both.
                 peak1 = peakValues[0];
-                peak2 = peakValues[1];
+                peak2 = peakValues[channels > 1 ? 1 : 0];
             }
 
             // Meter peaks run from 0 to 1 per channel, and multiplying by 100 gives a percentage.
@@ -469,8 +473,8 @@ namespace EldaLia
 
                     byte[] bytesLengthBuffer = new byte[4];
 
-                    // Each incoming message is a 4-byte length followed by the JSON text,
-                    // mirroring WriteToObtaNix. A read of 0 bytes means standard input was
+                    // Each incoming message is a 4-byte length in bytes followed by the UTF-8
+                    // JSON text, mirroring WriteToObtaNix. A read of 0 bytes means standard input was
                     // closed, and the helper then ends its own process.
                     int bytesLengthBufferValue = inputStream.Read(bytesLengthBuffer, 0, 4);
 
@@ -488,20 +492,12 @@ namespace EldaLia
                         // x86 and x64, the same order WriteToObtaNix writes.
                         int length = System.BitConverter.ToInt32(bytesLengthBuffer, 0);
 
-                        char[] buffer = new char[length];
+                        byte[] buffer = new byte[length];
 
-                        using (StreamReader sr = new StreamReader(inputStream))
-                        {
+                        // Standard input stays open for the next message.
+                        inputStream.ReadExactly(buffer, 0, length);
 
-                            while (sr.Peek() >= 0)
-                            {
-
-                                sr.Read(buffer, 0, buffer.Length);
-
-                            }
-                        }
-
-                        string inputString = new string(buffer);
+                        string inputString = Encoding.UTF8.GetString(buffer);
 
                         // Every received message is echoed back under the "error" event name
                         // before it is parsed.
@@ -657,16 +653,19 @@ namespace EldaLia
             // For update and options events, data already holds JSON text. It is serialized as a
             // string inside this object, so the receiver has to parse it a second time.
             string value = JsonConvert.SerializeObject(data);
-            int length = value.Length;
+            byte[] bytes = Encoding.UTF8.GetBytes(value);
+            int length = bytes.Length;
             Stream stdout = Console.OpenStandardOutput();
             // Length prefix of 4 bytes, least significant first, followed by the JSON. A
-            // 300-character message starts with 2C 01 00 00. The count is value.Length, in
-            // characters.
-            stdout.WriteByte((byte)(length & 0xFF));
-            stdout.WriteByte((byte)((length >> 8) & 0xFF));
-            stdout.WriteByte((byte)((length >> 16) & 0xFF));
-            stdout.WriteByte((byte)((length >> 24) & 0xFF));
-            Console.Write(value);
+            // 300-byte message starts with 2C 01 00 00. The count is in bytes of the UTF-8 text.
+            lock (obtanixWriteLock)
+            {
+                stdout.WriteByte((byte)(length & 0xFF));
+                stdout.WriteByte((byte)((length >> 8) & 0xFF));
+                stdout.WriteByte((byte)((length >> 16) & 0xFF));
+                stdout.WriteByte((byte)((length >> 24) & 0xFF));
+                stdout.Write(bytes, 0, bytes.Length);
+            }
         }
 
         /// <summary>
