@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -66,38 +67,46 @@ namespace CalteVik
 
         private async void DispatchingTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            var notifications = await UserNotificationListener.Current.GetNotificationsAsync(NotificationKinds.Toast);
-            foreach (var notification in notifications)
+            try
             {
-                if (!processedNotifications.ContainsKey(notification.Id))
+                var notifications = await UserNotificationListener.Current.GetNotificationsAsync(NotificationKinds.Toast);
+                foreach (var notification in notifications)
                 {
-                    processedNotifications.Add(notification.Id, true);
-                } else
-                {
-                    continue;
-                }
-                if (notification.CreationTime < monitoringStartTime)
-                {
-                    continue;
-                }
-                string app = notification.AppInfo.DisplayInfo.DisplayName;
-                string package = notification.AppInfo.PackageFamilyName;
-                if (monitoredApps.ContainsKey("*") || monitoredApps.ContainsKey(app))
-                {
-                    var binding = notification.Notification.Visual.GetBinding(KnownNotificationBindings.ToastGeneric);
-                    if (binding != null)
+                    if (!processedNotifications.ContainsKey(notification.Id))
                     {
-                        string title = "";
-                        string body = "";
-                        if (includeText)
+                        processedNotifications.Add(notification.Id, true);
+                    } else
+                    {
+                        continue;
+                    }
+                    if (notification.CreationTime < monitoringStartTime)
+                    {
+                        continue;
+                    }
+                    string app = notification.AppInfo.DisplayInfo.DisplayName;
+                    string package = notification.AppInfo.PackageFamilyName;
+                    if (monitoredApps.ContainsKey("*") || monitoredApps.ContainsKey(app))
+                    {
+                        var binding = notification.Notification.Visual.GetBinding(KnownNotificationBindings.ToastGeneric);
+                        if (binding != null)
                         {
-                            var textElements = binding.GetTextElements();
-                            title = textElements.FirstOrDefault()?.Text;
-                            body = string.Join("\n", textElements.Skip(1).Select(t => t.Text));
+                            string title = "";
+                            string body = "";
+                            if (includeText)
+                            {
+                                var textElements = binding.GetTextElements();
+                                title = textElements.FirstOrDefault()?.Text;
+                                body = string.Join("\n", textElements.Skip(1).Select(t => t.Text));
+                            }
+                            WriteToObtaNix(new ObtaNixNotificationMessage(app, package, title, body));
                         }
-                        WriteToObtaNix(new ObtaNixNotificationMessage(app, package, title, body));
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                // Monitoring goes on at the next tick.
+                _log.Error(ex.Message);
             }
             dispatchingTimer.Start();
         }
@@ -138,15 +147,9 @@ namespace CalteVik
                 }
                 int readSize = BitConverter.ToInt32(length, 0);
 
-                char[] buf = new char[readSize];
-                using (StreamReader sr = new StreamReader(stdin))
-                {
-                    while (sr.Peek() >= 0)
-                    {
-                        sr.Read(buf, 0, buf.Length);
-                    }
-                }
-                string inputJson = new string(buf);
+                byte[] buf = new byte[readSize];
+                stdin.ReadExactly(buf, 0, readSize);
+                string inputJson = Encoding.UTF8.GetString(buf);
                 ObtaNixReceivedMessage parsedMessage = JsonConvert.DeserializeObject<ObtaNixReceivedMessage>(inputJson);
 
                 Dispatcher.Invoke(delegate {
@@ -184,7 +187,7 @@ namespace CalteVik
                         monitoredApps.Clear();
                         foreach (var app in parsedMessage.apps.Split(','))
                         {
-                            monitoredApps.Add(app, true);
+                            monitoredApps[app] = true;
                         }
 
                         this.monitoringStartTime = DateTimeOffset.Now;
@@ -202,14 +205,15 @@ namespace CalteVik
         static void WriteToObtaNix(ObtaNixBaseMessage data)
         {
             string output = JsonConvert.SerializeObject(data);
-            int len = output.Length;
+            byte[] bytes = Encoding.UTF8.GetBytes(output);
+            int len = bytes.Length;
             var stdout = Console.OpenStandardOutput();
 
             stdout.WriteByte((byte)(len & 0xff));
             stdout.WriteByte((byte)((len >> 8) & 0xff));
             stdout.WriteByte((byte)((len >> 16) & 0xff));
             stdout.WriteByte((byte)((len >> 24) & 0xff));
-            Console.Write(output);
+            stdout.Write(bytes, 0, bytes.Length);
         }
     }
 }
