@@ -3,6 +3,7 @@ using Rug.Osc;
 using System;
 using System.IO;
 using System.Globalization;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Net;
@@ -69,6 +70,11 @@ namespace ObteRo
                         {
                             foreach (OscPacket message in (OscBundle)packet)
                             {
+                                // A bundle inside the bundle is passed over.
+                                if (!(message is OscMessage))
+                                {
+                                    continue;
+                                }
                                 string[] messageValues = Array.ConvertAll(((OscMessage)message).ToArray(), (val) => string.Format(CultureInfo.InvariantCulture, "{0}", val));
                                 WriteToObtaNix(new ObteRoEventMessage(((OscMessage)message).Address, string.Join(",", messageValues)));
                             }
@@ -105,7 +111,7 @@ namespace ObteRo
                     {
                         Application.Current.Shutdown();
                     }));
-                    continue;
+                    return;
                 }
 
                 var length = BitConverter.ToInt32(bytes, 0);
@@ -116,21 +122,16 @@ namespace ObteRo
                     continue;
                 }
 
-                var buffer = new char[length];
+                var buffer = new byte[length];
                 string sb;
 
-                using (var sr = new StreamReader(stdin))
-                {
-                    while (sr.Peek() >= 0)
-                    {
-                        sr.Read(buffer, 0, buffer.Length);
-                    }
-                }
-                sb = new string(buffer); ;
+                stdin.ReadExactly(buffer, 0, length);
+                sb = Encoding.UTF8.GetString(buffer); ;
 
                 ObtaNixReceivedMessage parsedMessage = JsonConvert.DeserializeObject<ObtaNixReceivedMessage>(sb);
 
-                if (parsedMessage.path != null)
+                // Nothing is sent before a setup message with an output port.
+                if (parsedMessage.path != null && oscSender != null)
                 {
                     _log.Debug("Sending " + parsedMessage.path + " " + parsedMessage.message + " " + oscSender.State.ToString() + " " + oscSender.Port.ToString());
                     oscSender.Send(OscPacket.Parse(parsedMessage.path + ", " + parsedMessage.message));
@@ -184,6 +185,7 @@ namespace ObteRo
                         if (parsedMessage.inPort != 0)
                         {
                             _log.Debug("Listening to port " + parsedMessage.inPort);
+                            oscReceiver?.Close();
                             oscReceiver = new OscReceiver(parsedMessage.inPort);
                             Task.Factory.StartNew(() => ReadFromOSC());
                             oscReceiver.Connect();
@@ -191,6 +193,7 @@ namespace ObteRo
 
                         if (parsedMessage.outPort != 0)
                         {
+                            oscSender?.Close();
                             if (parsedMessage.url.ToLower() == "localhost" || parsedMessage.url.ToLower() == "127.0.0.1")
                             {
                                 _log.Debug("Connecting to loopback IP on port " + parsedMessage.outPort);
@@ -199,7 +202,7 @@ namespace ObteRo
                             else
                             {
                                 _log.Debug("Connecting to port " + parsedMessage.outPort + " " + parsedMessage.url);
-                                IPAddress addr = IPAddress.Parse(parsedMessage.url);
+                                IPAddress addr = Dns.GetHostAddresses(parsedMessage.url)[0];
                                 oscSender = new OscSender(addr, parsedMessage.outPort); ;
                             }
                             oscSender.Connect();
@@ -214,13 +217,14 @@ namespace ObteRo
         private void WriteToObtaNix(ObtaNixBaseMessage data)
         {
             string output = JsonConvert.SerializeObject(data);
-            var length = output.Length;
+            var bytes = Encoding.UTF8.GetBytes(output);
+            var length = bytes.Length;
             var stdout = Console.OpenStandardOutput();
             stdout.WriteByte((byte)((length) & 0xFF));
             stdout.WriteByte((byte)((length >> 8) & 0xFF));
             stdout.WriteByte((byte)((length >> 16) & 0xFF));
             stdout.WriteByte((byte)((length >> 24) & 0xFF));
-            Console.Write(output);
+            stdout.Write(bytes, 0, bytes.Length);
         }
 
         class ObtaNixBaseMessage

@@ -29,6 +29,18 @@ namespace Rug.Osc
             Client = client;
             _state = OscSocketState.Connected;
         }
+
+        /// <summary>
+        /// Closes the socket, which ends a Receive that waits on it.
+        /// </summary>
+        public void Close()
+        {
+            _state = OscSocketState.Closed;
+            if (Client != null)
+            {
+                Client.Close();
+            }
+        }
     }
 
     /// <summary>
