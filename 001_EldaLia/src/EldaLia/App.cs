@@ -473,8 +473,8 @@ namespace EldaLia
 
                     byte[] bytesLengthBuffer = new byte[4];
 
-                    // Each incoming message is a 4-byte length in bytes followed by the UTF-8
-                    // JSON text, mirroring WriteToObtaNix. A read of 0 bytes means standard input was
+                    // Each incoming message is a 4-byte length in bytes followed by the UTF-8 JSON
+                    // text, mirroring WriteToObtaNix. A read of 0 bytes means standard input was
                     // closed, and the helper then ends its own process.
                     int bytesLengthBufferValue = inputStream.Read(bytesLengthBuffer, 0, 4);
 
