@@ -15,9 +15,6 @@ using CSCore.SoundIn;
 using CSCore.DSP;
 using System.Globalization;
 using System.Text;
-using System.Collections.Generic;
-using System.Windows.Controls;
-using RenviDor;
 using RenviDor.Properties;
 
 namespace EldaLia
@@ -71,8 +68,7 @@ namespace EldaLia
         /// </summary>
         private void GlobalUnhandledExceptionHandler(object sender, System.UnhandledExceptionEventArgs e)
         {
-            Exception ex = null;
-            ex = (Exception)e.ExceptionObject;
+            Exception ex = (Exception)e.ExceptionObject;
             log.Error(ex.Message + "\n" + ex.StackTrace);
         }
 
@@ -182,7 +178,7 @@ namespace EldaLia
         /// </summary>
         void Capture_DataAvailable(object sender, CSCore.SoundIn.DataAvailableEventArgs e)
         {
-            //read data from the source (which will actually read the data from the soundInSource, which takes its data from the _wasapiCapture instance in the constructor)            
+            //read data from the source (which will actually read the data from the soundInSource, which takes its data from capture)
             finalSource.Read(e.Data, e.Offset, e.ByteCount);
         }
 
@@ -221,7 +217,7 @@ namespace EldaLia
             float hz = 0;
             // Width of one FFT bin in Hz: 44100 / 4096 ≈ 10.77, so the 2048 bins scanned below
             // reach about 22050 Hz. This assumes the samples arrive at 44.1 kHz.
-            float hzIncrement = 44100f / 4096;
+            float hzIncrement = 44100f / fftBufferSize;
             float leftPeak = 0;
             float leftPeakHz = 0;
             float rightPeak = 0;
@@ -296,16 +292,16 @@ namespace EldaLia
             }
             // These keys must match the ones added in Application_Startup, because a missing key
             // throws KeyNotFoundException here.
-            string djson1 = String.Format(numberFormat, "{0:0.##}", frequencyData["subbass"].magnitudeAverage) + "";
-            string djson2 = String.Format(numberFormat, "{0:0.##}", frequencyData["bass"].magnitudeAverage) + "";
-            string djson3 = String.Format(numberFormat, "{0:0.##}", frequencyData["lowmidrange"].magnitudeAverage) + "";
-            string djson4 = String.Format(numberFormat, "{0:0.##}", frequencyData["midrange"].magnitudeAverage) + "";
-            string djson5 = String.Format(numberFormat, "{0:0.##}", frequencyData["uppermidrange"].magnitudeAverage) + "";
-            string djson6 = String.Format(numberFormat, "{0:0.##}", frequencyData["presence"].magnitudeAverage) + "";
-            string djson7 = String.Format(numberFormat, "{0:0.##}", frequencyData["brilliance"].magnitudeAverage) + "";
+            string subbass = String.Format(numberFormat, "{0:0.##}", frequencyData["subbass"].magnitudeAverage);
+            string bass = String.Format(numberFormat, "{0:0.##}", frequencyData["bass"].magnitudeAverage);
+            string lowMidrange = String.Format(numberFormat, "{0:0.##}", frequencyData["lowmidrange"].magnitudeAverage);
+            string midrange = String.Format(numberFormat, "{0:0.##}", frequencyData["midrange"].magnitudeAverage);
+            string upperMidrange = String.Format(numberFormat, "{0:0.##}", frequencyData["uppermidrange"].magnitudeAverage);
+            string presence = String.Format(numberFormat, "{0:0.##}", frequencyData["presence"].magnitudeAverage);
+            string brilliance = String.Format(numberFormat, "{0:0.##}", frequencyData["brilliance"].magnitudeAverage);
 
             // Send audible frequency band peaks
-            djson = "{\"type\": \"range\", \"sb\": " + djson1 + ", \"ba\":" + djson2 + ", \"lmr\":" + djson3 + ", \"mr\":" + djson4 + ", \"umr\":" + djson5 + ", \"pr\":" + djson6 + ", \"br\":" + djson7 + "}";
+            djson = "{\"type\": \"range\", \"sb\": " + subbass + ", \"ba\":" + bass + ", \"lmr\":" + lowMidrange + ", \"mr\":" + midrange + ", \"umr\":" + upperMidrange + ", \"pr\":" + presence + ", \"br\":" + brilliance + "}";
             WriteToObtaNix(new ObtaNixStatusMessage("update", djson));
         }
 
@@ -456,10 +452,10 @@ namespace EldaLia
             }
 
             // Meter peaks run from 0 to 1 per channel, and multiplying by 100 gives a percentage.
-            string djson1 = String.Format(numberFormat, "{0:0.##}", peak1 * 100) + "";
-            string djson2 = String.Format(numberFormat, "{0:0.##}", peak2 * 100) + "";
+            string left = String.Format(numberFormat, "{0:0.##}", peak1 * 100);
+            string right = String.Format(numberFormat, "{0:0.##}", peak2 * 100);
 
-            string djson = "{\"type\":\"peaks\", \"1\": " + djson1 + ", \"2\":" + djson2 + "}";
+            string djson = "{\"type\":\"peaks\", \"1\": " + left + ", \"2\":" + right + "}";
             WriteToObtaNix(new ObtaNixStatusMessage("update", djson));
         }
 
@@ -564,7 +560,7 @@ namespace EldaLia
                             // The device ID is looked up among active render endpoints. With no
                             // match, the new capture falls back to the default output device. A
                             // processID of -1 meters the whole device.
-                            monitoredDeviceID = (string)receivedMessage.deviceID;
+                            monitoredDeviceID = receivedMessage.deviceID;
                             monitoredProcessID = (int)receivedMessage.processID;
 
                             MMDevice device = null;
