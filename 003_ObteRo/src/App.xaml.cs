@@ -102,15 +102,15 @@ namespace ObteRo
             {
                 var stdin = Console.OpenStandardInput();
                 var bytes = new byte[4];
-                var outputLength = stdin.Read(bytes, 0, 4);
+                var read = stdin.Read(bytes, 0, 4);
 
-                if (outputLength == 0)
+                if (read == 0)
                 {
                     _log.Info("Exiting due to stdin read of 0");
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         Application.Current.Shutdown();
-                    }));
+                    });
                     return;
                 }
 
@@ -123,12 +123,12 @@ namespace ObteRo
                 }
 
                 var buffer = new byte[length];
-                string sb;
+                string inputJson;
 
                 stdin.ReadExactly(buffer, 0, length);
-                sb = Encoding.UTF8.GetString(buffer); ;
+                inputJson = Encoding.UTF8.GetString(buffer);
 
-                ObtaNixReceivedMessage parsedMessage = JsonConvert.DeserializeObject<ObtaNixReceivedMessage>(sb);
+                ObtaNixReceivedMessage parsedMessage = JsonConvert.DeserializeObject<ObtaNixReceivedMessage>(inputJson);
 
                 // Nothing is sent before a setup message with an output port.
                 if (parsedMessage.path != null && oscSender != null)
@@ -140,7 +140,7 @@ namespace ObteRo
                 if (parsedMessage.url != null)
                 {
                     Nullable<bool> confirmResult = false;
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         bool listening = false;
                         bool sending = false;
@@ -155,30 +155,30 @@ namespace ObteRo
                             sending = true;
                         }
 
-                        string t = "";
+                        string confirmationText = "";
                         if (listening && sending)
                         {
-                            t = "ObtaNix would like to listen to port " + parsedMessage.inPort + " and send to " + parsedMessage.url + " on port " + parsedMessage.outPort + ".";
+                            confirmationText = "ObtaNix would like to listen to port " + parsedMessage.inPort + " and send to " + parsedMessage.url + " on port " + parsedMessage.outPort + ".";
                         } 
                         else if (listening)
                         {
-                            t = "ObtaNix would like to listen to port " + parsedMessage.inPort + ".";
+                            confirmationText = "ObtaNix would like to listen to port " + parsedMessage.inPort + ".";
                         }
                         else if (sending)
                         {
-                            t = "ObtaNix would like to send to " + parsedMessage.url + " on port " + parsedMessage.outPort;
+                            confirmationText = "ObtaNix would like to send to " + parsedMessage.url + " on port " + parsedMessage.outPort;
                         }
 
 
                         Confirm confirm = new Confirm
                         {
-                            ConfirmationText = { Text = t }
+                            ConfirmationText = { Text = confirmationText }
                         };
                         confirm.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                         confirm.Topmost = true;
                         
                         confirmResult = confirm.ShowDialog();
-                    }));
+                    });
 
                     if (confirmResult == true)
                     {
@@ -203,7 +203,7 @@ namespace ObteRo
                             {
                                 _log.Debug("Connecting to port " + parsedMessage.outPort + " " + parsedMessage.url);
                                 IPAddress addr = Dns.GetHostAddresses(parsedMessage.url)[0];
-                                oscSender = new OscSender(addr, parsedMessage.outPort); ;
+                                oscSender = new OscSender(addr, parsedMessage.outPort);
                             }
                             oscSender.Connect();
                             _log.Debug("Connected");
