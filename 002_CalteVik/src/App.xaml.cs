@@ -193,7 +193,7 @@ namespace CalteVik
                         this.monitoringStartTime = DateTimeOffset.Now;
 
                         dispatchingTimer = new System.Timers.Timer(40);
-                        dispatchingTimer.Elapsed += DispatchingTimer_Elapsed; ;
+                        dispatchingTimer.Elapsed += DispatchingTimer_Elapsed;
                         dispatchingTimer.AutoReset = false;
                         dispatchingTimer.Start();
                     }
